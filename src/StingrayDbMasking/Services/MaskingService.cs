@@ -63,31 +63,32 @@ public sealed class MaskingService(IEnumerable<IMaskingProvider> providers, IOpt
     public async Task<IReadOnlyList<string>> GetUsersAsync(string name, DatabaseProviderType provider, bool refresh, CancellationToken ct)
         => !refresh && users.TryGetValue(name, out var roles) ? roles : users[name] = await UseAsync(name, provider, (p, c) => p.GetUsersAsync(c, ct), ct);
 
-    public Task<string> GenerateScriptAsync(MaskingProfile profile, bool remove, CancellationToken ct)
-        => UseAsync(profile.ConnectionName, profile.Provider,
-            async (p, _) => p.GenerateScript(profile, await GetSchemaAsync(profile.ConnectionName, p.Type, false, ct), remove), ct);
+    public Task<string> GenerateScriptAsync(MaskingProfile profile, bool remove, CancellationToken ct) => ScriptAsync(profile, remove, false, ct);
 
-    public Task<string> ApplyAsync(MaskingProfile profile, CancellationToken ct) => ExecuteAsync(profile, false, ct);
+    public Task<string> ApplyAsync(MaskingProfile profile, CancellationToken ct) => ScriptAsync(profile, false, true, ct);
 
-    public Task<string> RemoveAsync(MaskingProfile profile, CancellationToken ct) => ExecuteAsync(profile, true, ct);
+    public Task<string> RemoveAsync(MaskingProfile profile, CancellationToken ct) => ScriptAsync(profile, true, true, ct);
 
     public Task<PreviewResult> PreviewDataAsync(MaskingProfile profile, string schema, string table, string? asUser, CancellationToken ct)
         => UseAsync(profile.ConnectionName, profile.Provider, (p, c) => p.PreviewAsync(c, profile, schema, table, asUser, ct), ct);
 
-    private async Task<string> ExecuteAsync(MaskingProfile profile, bool remove, CancellationToken ct)
-    {
-        string script = await GenerateScriptAsync(profile, remove, ct);
-        return await UseAsync(profile.ConnectionName, profile.Provider, async (p, c) =>
+    private Task<string> ScriptAsync(MaskingProfile profile, bool remove, bool run, CancellationToken ct)
+        => UseAsync(profile.ConnectionName, profile.Provider, async (p, c) =>
         {
-            await using DbTransaction? transaction = p.SupportsTransactionalScripts ? await c.BeginTransactionAsync(ct) : null;
-            await using DbCommand command = c.CreateCommand();
-            (command.CommandText, command.Transaction) = (script, transaction);
-            await command.ExecuteNonQueryAsync(ct);
-            await (transaction?.CommitAsync(ct) ?? Task.CompletedTask);
-            (profile.Status, profile.LastAppliedAt) = remove ? (MaskingStatus.Removed, profile.LastAppliedAt) : (MaskingStatus.Applied, DateTimeOffset.UtcNow);
+            string script = p.GenerateScript(profile, await GetSchemaAsync(profile.ConnectionName, p.Type, false, ct), remove);
+
+            if (run)
+            {
+                await using DbTransaction? transaction = p.SupportsTransactionalScripts ? await c.BeginTransactionAsync(ct) : null;
+                await using DbCommand command = c.CreateCommand();
+                (command.CommandText, command.Transaction) = (script, transaction);
+                await command.ExecuteNonQueryAsync(ct);
+                await (transaction?.CommitAsync(ct) ?? Task.CompletedTask);
+                (profile.Status, profile.LastAppliedAt) = remove ? (MaskingStatus.Removed, profile.LastAppliedAt) : (MaskingStatus.Applied, DateTimeOffset.UtcNow);
+            }
+
             return script;
         }, ct);
-    }
 
     private async Task<T> UseAsync<T>(string name, DatabaseProviderType type, Func<IMaskingProvider, DbConnection, Task<T>> work, CancellationToken ct)
     {
