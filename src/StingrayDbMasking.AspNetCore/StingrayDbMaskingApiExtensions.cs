@@ -92,9 +92,8 @@ public static class StingrayDbMaskingApiExtensions
             {
                 // Expected, user-actionable failures (masking refused, driver error, bad input):
                 // surface the original message as a 400 instead of a generic 500 in the UI.
-                Dictionary<string, object?>? extensions = ex is IMaskingError
-                    ? new Dictionary<string, object?> { ["code"] = ((IMaskingError)ex).Error.Code, ["args"] = 
-                    ((IMaskingError)ex).Error.Args }
+                Dictionary<string, object?>? extensions = ex is IMaskingError maskingError
+                    ? new Dictionary<string, object?> { ["code"] = maskingError.Error.Code, ["args"] = maskingError.Error.Args }
                     : null;
                 
                 return Results.Problem(detail: ex.Message, statusCode: StatusCodes.Status400BadRequest, title: "Masking operation failed.", extensions: extensions);
