@@ -14,7 +14,7 @@ public sealed class StingrayDbMaskingUiOptions
 {
     /// <summary>
     /// Layout the hosted UI renders in. Must live in a referenced Razor class library or in the
-    /// application itself. Null keeps the isolated <see cref="StingrayDbMasking.Blazor.StingrayDbMaskingLayout"/>.
+    /// application itself. Null keeps the isolated <see cref="StingrayDbMaskingStandaloneLayout"/>.
     /// </summary>
     public Type? Layout { get; set; }
 
